@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using com.tinylabproductions.TLPLib.Data;
+using com.beltelor.LORVARELLib.Data;
 using JetBrains.Annotations;
 using UnityEngine;
 

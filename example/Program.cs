@@ -1,0 +1,5 @@
+namespace Example {
+  public static class Program {
+    public static void Main() { }
+  }
+}

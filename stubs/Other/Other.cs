@@ -1,0 +1,46 @@
+// Replacements for small outside libraries that no registry serves, written from their callers in
+// this project: InControl's player actions (the host sets the device state), AdvancedInspector's
+// attributes (editor-only, empty), Smooth.Foundations' list pool, and empty namespaces that the
+// game imports but does not use.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace InControl {
+  public class PlayerAction {
+    int changedFrame = -1;
+    public float Value { get; private set; }
+    public bool IsPressed => Value > 0.5f;
+    public bool WasPressed => IsPressed && changedFrame == Time.frameCount;
+
+    /// <summary>The device state for the frames that follow.</summary>
+    public void setValue(float value) {
+      if (value > 0.5f != IsPressed) changedFrame = Time.frameCount + 1;
+      Value = value;
+    }
+  }
+}
+
+namespace AdvancedInspector {
+  public class AdvancedInspectorAttribute : Attribute { public AdvancedInspectorAttribute(bool expand) { } }
+  public class TabAttribute : Attribute { public TabAttribute(object tab) { } }
+  public class InspectAttribute : Attribute { }
+  public class EnumAttribute : Attribute { public EnumAttribute(bool masked) { } }
+  public class CreateDerivedAttribute : Attribute { }
+}
+
+namespace Smooth.Pools {
+  public class ListPool<T> {
+    public static readonly ListPool<T> Instance = new ListPool<T>();
+    readonly Stack<List<T>> free = new Stack<List<T>>();
+    public List<T> Borrow() => free.Count > 0 ? free.Pop() : new List<T>();
+
+    public void Release(List<T> list) {
+      list.Clear();
+      free.Push(list);
+    }
+  }
+}
+
+namespace Rackspace.Collections.Immutable.Extensions { }
+namespace unity_setting_handles { }
