@@ -1,7 +1,6 @@
 // Replacements for small outside libraries that no registry serves, written from their callers in
 // this project: InControl's player actions (the host sets the device state), AdvancedInspector's
-// attributes (editor-only, empty), Smooth.Foundations' list pool, and empty namespaces that the
-// game imports but does not use.
+// attributes (editor-only, empty) and Smooth.Foundations' list pool.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -41,6 +40,3 @@ namespace Smooth.Pools {
     }
   }
 }
-
-namespace Rackspace.Collections.Immutable.Extensions { }
-namespace unity_setting_handles { }

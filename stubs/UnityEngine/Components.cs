@@ -50,7 +50,7 @@ namespace UnityEngine {
       foreach (var body in bodies) {
         foreach (var own in body.gameObject.components.OfType<Collider2D>().Where(colliders.Contains)) {
           foreach (var other in colliders.Where(c => c.gameObject != body.gameObject)) {
-            var near = (own.transform.position - other.transform.position).magnitude <= own.radius + other.radius;
+            var near = ((Vector2) (own.transform.position - other.transform.position)).magnitude <= own.radius + other.radius;
             var key = (own, other);
             if (near == touching.Contains(key)) continue;
             if (near) touching.Add(key); else touching.Remove(key);
