@@ -24,14 +24,13 @@ namespace Example {
     public static readonly SoundInfo rockSound = sound<SoundInfo>("rock hit"), startSound = sound<SoundInfo>("start");
     public static readonly ContinuousSoundInfo rockRoll = sound<ContinuousSoundInfo>("rock roll");
     public static WorldBinding world;
-
-
+    public static BaseCarWithWheels car;
     public static Main game;
 
     static A sound<A>(string clip) where A : Object, new() => new A().set("clip", new AudioClip { name = clip });
 
-    /// <summary>Registers the scenes and makes the prefabs. The levels: a scene level, and a block
-    /// level of Flat, Hill (30 higher: the car falls under its death line) and Flat again.</summary>
+    /// <summary>Registers the scenes and makes the prefabs. Level 2 joins Flat, Hill (30 higher: the car
+    /// falls under its death line) and Flat again.</summary>
     public static void register(PlayUI playUI = null) {
       world = new WorldBinding { playUIPrefab = playUI ?? Scenes.playUI<StandardPlayUI>(), carZ = -1 };
       var levels = new[] {
@@ -43,7 +42,7 @@ namespace Example {
       };
       var popup = make("Revive Popup");
       popup.AddComponent<RevivePopupBinding>().set("watchAd", button("Watch", popup)).set("decline", button("Decline", popup));
-      var car = make("Car").AddComponent<BaseCarWithWheels>();
+      car = make("Car").AddComponent<BaseCarWithWheels>();
       car.set("engineSound", car.gameObject.AddComponent<AudioSource>()).body = car.gameObject.AddComponent<Rigidbody2D>();
       car.gameObject.AddComponent<Collider2D>();
       var terrain = make("Terrain");
@@ -58,7 +57,7 @@ namespace Example {
     static WorldModel.BlockPart part(string scene, float rise) =>
       new WorldModel.BlockPart { scenePath = scene, offset = new Vector2(0, rise) };
 
-    /// <summary>Starts the game as the engine does: loads the main scene and runs its first frame.</summary>
+    /// <summary>Loads the main scene and runs its first frame.</summary>
     public static Main start() {
       SceneManager.LoadScene(main);
       Engine.step();
@@ -99,9 +98,8 @@ namespace Example {
         .set("levels", levels);
     }
 
-    /// <summary>The level object: its sounds, and on the scene level a start, two coins, a star,
-    /// a rock that sounds when hit or driven on, the finish at x = 20 and two revive points.</summary>
-    static Level level(GameObject terrain = null) {
+    /// <summary>The level with its sounds; without terrain: start, coins, star, rock, finish, revive points.</summary>
+    public static Level level(GameObject terrain = null) {
       var root = make("Level");
       var sounds = root.AddComponent<WorldBindingLevelPart>();
       sounds.startSound = startSound;

@@ -8,13 +8,9 @@ namespace DG.Tweening {
 
   public class Tweener {
     bool killed;
-    internal Ease ease;
     public void Kill() => killed = true;
-
-    public Tweener SetEase(Ease ease) {
-      this.ease = ease;
-      return this;
-    }
+    /// <summary>Linear is the only ease that the game passes.</summary>
+    public Tweener SetEase(Ease ease) => this;
 
     internal IEnumerator rotate(Transform transform, Vector3 to, float duration) {
       var from = transform.localRotation.eulerAngles;
@@ -27,17 +23,9 @@ namespace DG.Tweening {
   }
 
   public static class ShortcutExtensions {
-    class Runner : MonoBehaviour { }
-    static MonoBehaviour runner;
-
     public static Tweener DOLocalRotate(this Transform transform, Vector3 endValue, float duration) {
-      if (!runner) {
-        var go = new GameObject("DOTween");
-        Object.DontDestroyOnLoad(go);
-        runner = go.AddComponent<Runner>();
-      }
       var tweener = new Tweener();
-      runner.StartCoroutine(tweener.rotate(transform, endValue, duration));
+      Engine.runner.StartCoroutine(tweener.rotate(transform, endValue, duration));
       return tweener;
     }
   }

@@ -6,7 +6,6 @@ using InControl;
 
 namespace com.beltelor.LORVARELGame.AdNetworks {
   public class LORVARELAds {
-    /// <summary>The ad service, ready at once.</summary>
     public static Future<LORVARELAds> init() {
       var future = Future.async(out Promise<LORVARELAds> promise);
       promise.complete(new LORVARELAds());

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using com.beltelor.LORVARELLib.Functional;
 using com.beltelor.LORVARELLib.Reactive;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace com.beltelor.LORVARELLib.Concurrent {
   public class Future<A> {
@@ -35,32 +34,17 @@ namespace com.beltelor.LORVARELLib.Concurrent {
   }
 
   public static class ASync {
-    class Runner : MonoBehaviour { }
-    static MonoBehaviour _runner;
-
-    internal static MonoBehaviour runner {
-      get {
-        if (!_runner) {
-          var go = new GameObject("ASync");
-          Object.DontDestroyOnLoad(go);
-          _runner = go.AddComponent<Runner>();
-        }
-        return _runner;
-      }
-    }
-
-    public static void NextFrame(Action action) => runner.StartCoroutine(nextFrame(action));
+    public static void NextFrame(Action action) => Engine.runner.StartCoroutine(nextFrame(action));
 
     static IEnumerator nextFrame(Action action) {
       yield return null;
       action();
     }
 
-    /// <summary>Runs now and every frame after while it returns true, the object lives and the
-    /// subscription holds.</summary>
+    /// <summary>Now and every frame while it returns true, the object lives and it is subscribed.</summary>
     public static ISubscription EveryFrame(GameObject go, Func<bool> f) {
       var subscription = new Subscription(() => { });
-      runner.StartCoroutine(everyFrame(go, f, subscription));
+      Engine.runner.StartCoroutine(everyFrame(go, f, subscription));
       return subscription;
     }
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using com.beltelor.LORVARELLib.Concurrent;
 using com.beltelor.LORVARELLib.Functional;
 using com.beltelor.LORVARELLib.Reactive;
 using UnityEngine;
@@ -31,7 +30,6 @@ namespace com.beltelor.LORVARELLib.dispose {
 namespace com.beltelor.LORVARELLib.Data {
   public record struct Point2D(int x, int y);
 
-  /// <summary>Holds an engine object until disposed.</summary>
   public sealed class UnityRef<A> : IDisposable where A : Object {
     public A reference { get; private set; }
     public UnityRef(A reference) { this.reference = reference; }
@@ -122,11 +120,7 @@ namespace com.beltelor.LORVARELLib.Components.DebugConsole {
     public void run(string prefix, string name) => commands[$"{prefix}/{name}"]();
     public Registrar registrarFor(string prefix) => new Registrar(this, prefix);
 
-    public class Registrar {
-      readonly DConsole console;
-      readonly string prefix;
-      public Registrar(DConsole console, string prefix) { this.console = console; this.prefix = prefix; }
-
+    public record Registrar(DConsole console, string prefix) {
       public ISubscription register(string name, Action action) {
         var key = $"{prefix}/{name}";
         console.commands[key] = action;
@@ -141,7 +135,6 @@ namespace com.beltelor.LORVARELLib.validations {
 }
 
 namespace com.beltelor.LORVARELLib.unity_serialization {
-  /// <summary>An optional value that the engine can serialize.</summary>
   [Serializable]
   public abstract class UnityOption<A> {
     [SerializeField] bool isSome;
@@ -151,7 +144,6 @@ namespace com.beltelor.LORVARELLib.unity_serialization {
 }
 
 namespace com.beltelor.LORVARELLib.Utilities {
-  /// <summary>While active, the time scale is multiplied by the multiplier.</summary>
   public class TimeScaleMultiplier {
     static readonly List<TimeScaleMultiplier> activeOnes = new List<TimeScaleMultiplier>();
     readonly float multiplier;
@@ -181,24 +173,10 @@ namespace com.beltelor.LORVARELLib.Tween.fun_tween {
     public static readonly Ease linear = t => t;
   }
 
-  public class Tween {
-    readonly Transform transform;
-    readonly Vector3 from, to;
-    readonly Ease ease;
-    internal readonly float duration;
-
-    public Tween(Transform transform, Vector3 from, Vector3 to, Ease ease, float duration) {
-      this.transform = transform;
-      this.from = from;
-      this.to = to;
-      this.ease = ease;
-      this.duration = duration;
-    }
-
+  public record Tween(Transform transform, Vector3 from, Vector3 to, Ease ease, float duration) {
     internal void apply(float progress) => transform.position = Vector3.Lerp(from, to, ease(progress));
   }
 
-  /// <summary>Plays a tween frame by frame until it ends or is stopped.</summary>
   public class TweenManager {
     readonly Tween tween;
     bool playing;
@@ -206,7 +184,7 @@ namespace com.beltelor.LORVARELLib.Tween.fun_tween {
 
     public TweenManager play() {
       playing = true;
-      ASync.runner.StartCoroutine(run());
+      Engine.runner.StartCoroutine(run());
       return this;
     }
 

@@ -12,7 +12,6 @@ namespace InControl {
     public bool IsPressed => Value > 0.5f;
     public bool WasPressed => IsPressed && changedFrame == Time.frameCount;
 
-    /// <summary>The device state for the frames that follow.</summary>
     public void setValue(float value) {
       if (value > 0.5f != IsPressed) changedFrame = Time.frameCount + 1;
       Value = value;

@@ -32,17 +32,12 @@ namespace UnityEngine {
     public float radius = 0.5f;
   }
 
-  public class Collision2D {
-    public Collider2D collider { get; internal set; }
-    public Rigidbody2D rigidbody { get; internal set; }
-    public Vector2 relativeVelocity { get; internal set; }
-  }
+  public record Collision2D(Collider2D collider, Rigidbody2D rigidbody, Vector2 relativeVelocity);
 
   static class Physics2D {
     static readonly HashSet<(Collider2D, Collider2D)> touching = new HashSet<(Collider2D, Collider2D)>();
 
-    /// <summary>Moves each body by its velocity, then sends the enter and exit messages of the
-    /// contacts that the bodies' colliders start or end.</summary>
+    /// <summary>Moves the bodies by their velocity, then tells them the contacts that start or end.</summary>
     internal static void step(List<Rigidbody2D> bodies) {
       foreach (var b in bodies) b.position += b.velocity * Time.fixedDeltaTime;
       var colliders = GameObject.all.Where(go => go.live)
@@ -57,10 +52,7 @@ namespace UnityEngine {
             var trigger = own.isTrigger || other.isTrigger;
             var otherBody = other.GetComponent<Rigidbody2D>();
             var message = (trigger ? "OnTrigger" : "OnCollision") + (near ? "Enter2D" : "Exit2D");
-            object arg = trigger ? other : new Collision2D {
-              collider = other, rigidbody = otherBody,
-              relativeVelocity = body.velocity - (otherBody == null ? Vector2.zero : otherBody.velocity)
-            };
+            object arg = trigger ? other : new Collision2D(other, otherBody, body.velocity - (otherBody == null ? Vector2.zero : otherBody.velocity));
             foreach (var b in body.gameObject.components.OfType<MonoBehaviour>().ToList()) Engine.call(b, message, arg);
           }
         }
@@ -117,8 +109,7 @@ namespace UnityEngine.UI {
 namespace UnityEngine.SceneManagement {
   public enum LoadSceneMode { Single, Additive }
 
-  /// <summary>A scene's contents are the host's: it registers a builder per scene path, and
-  /// loading the scene runs it.</summary>
+  /// <summary>The host registers a builder per scene path; loading the scene runs it.</summary>
   public class Scene {
     internal static Scene building;
     internal static readonly Scene dontDestroyOnLoad = new Scene("DontDestroyOnLoad") { isLoaded = true };

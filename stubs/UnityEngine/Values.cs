@@ -1,12 +1,12 @@
 // Stand-in for the Unity engine (not rebuilt): value types, time, input and the application.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine {
   public record struct Vector2(float x, float y) {
     public static Vector2 zero => default;
     public float magnitude => MathF.Sqrt(x * x + y * y);
+    public override string ToString() => $"({x:F1}, {y:F1})";
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
@@ -19,28 +19,22 @@ namespace UnityEngine {
     public static Vector3 zero => default;
     public static Vector3 one => new Vector3(1, 1, 1);
     public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
+    public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp(t, 0, 1);
 
-    /// <summary>Critically damped spring towards the target, reaching it in about smoothTime.</summary>
+    /// <summary>Closes the gap at the speed that would take smoothTime.</summary>
     public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime) {
-      if (smoothTime <= 0) { velocity = zero; return target; }
-      var omega = 2f / smoothTime;
-      var x = omega * Time.deltaTime;
-      var exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-      var change = current - target;
-      var temp = (velocity + change * omega) * Time.deltaTime;
-      velocity = (velocity - temp * omega) * exp;
-      return target + (change + temp) * exp;
+      velocity = smoothTime <= 0 ? zero : (target - current) / smoothTime;
+      return smoothTime <= Time.deltaTime ? target : current + velocity * Time.deltaTime;
     }
   }
 
-  /// <summary>Rotation kept as its Euler angles; only rotations about one axis at a time are used.</summary>
+  /// <summary>Kept as its Euler angles.</summary>
   public record struct Quaternion(Vector3 eulerAngles) {
     public static Quaternion identity => default;
     public static Quaternion Euler(float x, float y, float z) => new Quaternion(new Vector3(x, y, z));
@@ -56,28 +50,20 @@ namespace UnityEngine {
     static readonly System.Random random = new System.Random();
     public static Vector3 onUnitSphere {
       get {
-        var v = new Vector3((float) random.NextDouble() - .5f, (float) random.NextDouble() - .5f, (float) random.NextDouble() - .5f);
-        return v.magnitude == 0 ? new Vector3(1, 0, 0) : v / v.magnitude;
+        double z = random.NextDouble() * 2 - 1, angle = random.NextDouble() * 2 * Math.PI, r = Math.Sqrt(1 - z * z);
+        return new Vector3((float) (r * Math.Cos(angle)), (float) (r * Math.Sin(angle)), (float) z);
       }
     }
   }
 
-  public record struct Keyframe(float time, float value);
-
-  /// <summary>Linear between its keys, flat outside them.</summary>
+  /// <summary>A straight curve between two keys, flat outside them.</summary>
   public class AnimationCurve {
-    readonly Keyframe[] keys;
-    public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+    float timeStart, valueStart, timeEnd, valueEnd;
 
-    public float Evaluate(float t) {
-      if (keys.Length == 0) return 0;
-      if (t <= keys[0].time) return keys[0].value;
-      for (var i = 1; i < keys.Length; i++) {
-        if (t <= keys[i].time)
-          return Mathf.Lerp(keys[i - 1].value, keys[i].value, (t - keys[i - 1].time) / (keys[i].time - keys[i - 1].time));
-      }
-      return keys[^1].value;
-    }
+    public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
+      new AnimationCurve { timeStart = timeStart, valueStart = valueStart, timeEnd = timeEnd, valueEnd = valueEnd };
+
+    public float Evaluate(float t) => Mathf.Lerp(valueStart, valueEnd, (t - timeStart) / (timeEnd - timeStart));
   }
 
   public enum KeyCode { A, F, G }
@@ -99,7 +85,7 @@ namespace UnityEngine {
     }
   }
 
-  /// <summary>The host fills these with the device state before a frame; keys count as down for one frame.</summary>
+  /// <summary>The device state, set by the host; a key is down for one frame.</summary>
   public static class Input {
     public static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
     public static readonly HashSet<int> mouseButtons = new HashSet<int>();

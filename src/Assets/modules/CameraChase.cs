@@ -3,15 +3,7 @@ using com.beltelor.LORVARELLib.Functional;
 using UnityEngine;
 
 namespace Assets.modules.camera_chase {
-  public readonly struct CameraOffsetData {
-    public readonly Vector3 offset;
-    public readonly float duration;
-
-    public CameraOffsetData(Vector3 offset, float duration) {
-      this.offset = offset;
-      this.duration = duration;
-    }
-  }
+  public record struct CameraOffsetData(Vector3 offset, float duration);
 
   /// <summary>Takes the camera to a target over a duration and holds it there; a reset takes it
   /// back to its normal position over a duration and ends the chase.</summary>

@@ -4,7 +4,6 @@ using com.beltelor.LORVARELLib.Reactive;
 using UnityEngine;
 
 namespace Assets.modules.code_events.Events {
-  /// <summary>An event that a designer sets on an object; invoking it does what its type says.</summary>
   [Serializable]
   public abstract class CodeEvent {
     public static readonly CodeEvent[] empty = new CodeEvent[0];

@@ -8,7 +8,6 @@ namespace Assets.modules.screen_controller {
 
   public interface IUsableScreen<A> { A screen { get; } }
 
-  /// <summary>A screen as the game shows it: its object, how it takes the back action, and leaving it.</summary>
   public abstract class DefaultScreen {
     public ScreensEnum screen { get; }
 
@@ -27,13 +26,10 @@ namespace Assets.modules.screen_controller {
     public virtual bool handleBack() => false;
   }
 
-  /// <summary>A screen shown on the object of its backing screen, with its settings.</summary>
+  /// <summary>A screen shown on the object of its backing screen.</summary>
   public abstract class ForwardedScreen<A> : DefaultScreen where A : DefaultScreen {
     protected readonly A backing;
     protected ForwardedScreen(A backing) : base(backing.screen, backing.nameSuffix) { this.backing = backing; }
     public override GameObject gameObject => backing.gameObject;
-    public override bool useBackground => backing.useBackground;
-    public override bool recordInHistory => backing.recordInHistory;
-    public override bool backButtonEnabled => backing.backButtonEnabled;
   }
 }

@@ -53,7 +53,6 @@ namespace Assets.modules.module_sounds {
     }
   }
 
-  /// <summary>A looping sound whose volume the game sets while it plays.</summary>
   public class ContinuousSoundPlayer : MonoBehaviour {
     ContinuousSoundInfo info;
     AudioSource source;

@@ -5,30 +5,12 @@ using com.beltelor.LORVARELLib.Extensions;
 using UnityEngine;
 
 namespace Code.Blocks {
-  /// <summary>The cells of a block level, each holding at most one block.</summary>
   public class BlockGridManager {
-    public class BlockGridManagerArgs {
-      public readonly float blockWidth, blockHeight, liquidMoveTickSeconds, sandMoveTickSeconds;
-      public readonly CreatureSpawner[] creatureSpawners;
-      public readonly ActiveInstanceTracker<Block> blockInstances;
-      public readonly ActiveInstanceTracker<BlackHole> blackholeInstances;
-      public readonly ActiveInstanceTracker<BlockStream> blockStreamInstances;
-
-      public BlockGridManagerArgs(
-        float blockWidth, float blockHeight, float liquidMoveTickSeconds, float sandMoveTickSeconds,
-        CreatureSpawner[] creatureSpawners, ActiveInstanceTracker<Block> blockInstances,
-        ActiveInstanceTracker<BlackHole> blackholeInstances, ActiveInstanceTracker<BlockStream> blockStreamInstances
-      ) {
-        this.blockWidth = blockWidth;
-        this.blockHeight = blockHeight;
-        this.liquidMoveTickSeconds = liquidMoveTickSeconds;
-        this.sandMoveTickSeconds = sandMoveTickSeconds;
-        this.creatureSpawners = creatureSpawners;
-        this.blockInstances = blockInstances;
-        this.blackholeInstances = blackholeInstances;
-        this.blockStreamInstances = blockStreamInstances;
-      }
-    }
+    public record BlockGridManagerArgs(
+      float blockWidth, float blockHeight, float liquidMoveTickSeconds, float sandMoveTickSeconds,
+      CreatureSpawner[] creatureSpawners, ActiveInstanceTracker<Block> blockInstances,
+      ActiveInstanceTracker<BlackHole> blackholeInstances, ActiveInstanceTracker<BlockStream> blockStreamInstances
+    );
 
     public readonly BlockGridManagerArgs args;
     readonly Dictionary<Point2D, Block> cells = new Dictionary<Point2D, Block>();
@@ -52,7 +34,6 @@ namespace Code.Blocks {
     public Option<Block> getBlock(Point2D position) => cells.get(position);
     public void removeBlock(Point2D position) => cells.Remove(position);
 
-    /// <summary>Refuses a taken cell; else puts the block on the cell and sorts it there.</summary>
     public bool addBlockToGrid(Point2D position, Block block) {
       if (isPositionTaken(position)) return false;
       cells[position] = block;

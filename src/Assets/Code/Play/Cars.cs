@@ -17,34 +17,11 @@ namespace Assets.Code.Screens.play {
     /// <summary>What a level hands the car for its looks; kept.</summary>
     public class CarLevelInitData { }
 
-    public class CarInitData {
-      public readonly AudioMixerGroup audioGroup;
+    public record CarInitData(CarLevelInitData data, AudioMixerGroup audioGroup, CarMaterialFactory materials);
+    public record Health(IRxRef<uint> currentHealth);
+    public record PlayerCar(SpriteRenderer[] sprites, CarAudioPlayer carAudioPlayer);
 
-      public CarInitData(CarLevelInitData data, AudioMixerGroup audioGroup, CarMaterialFactory materials) {
-        this.audioGroup = audioGroup;
-      }
-    }
-
-    public class Health {
-      public readonly IRxRef<uint> currentHealth;
-      public Health(uint hp) { currentHealth = RxRef.a(hp); }
-    }
-
-    /// <summary>What only the player's car has: its sprites and its engine sound.</summary>
-    public class PlayerCar {
-      public readonly SpriteRenderer[] sprites;
-      public readonly CarAudioPlayer carAudioPlayer;
-
-      public PlayerCar(SpriteRenderer[] sprites, CarAudioPlayer carAudioPlayer) {
-        this.sprites = sprites;
-        this.carAudioPlayer = carAudioPlayer;
-      }
-    }
-
-    public class CarAudioPlayer {
-      readonly AudioSource engine;
-      public CarAudioPlayer(AudioSource engine) { this.engine = engine; }
-
+    public record CarAudioPlayer(AudioSource engine) {
       public void everyFrame(bool makeSound) {
         if (makeSound && !engine.isPlaying) engine.Play();
         if (!makeSound) engine.Stop();
@@ -65,7 +42,7 @@ namespace Assets.Code.Screens.play {
     public readonly Subject<Collision2D> collisions = new Subject<Collision2D>();
 
     public void init(bool playerControlled, uint startingHp, Option<CarInitData> initData, LevelId levelId) {
-      healthOpt = startingHp > 0 ? new Health(startingHp).some() : Option<Health>.None;
+      healthOpt = startingHp > 0 ? new Health(RxRef.a(startingHp)).some() : Option<Health>.None;
       if (playerControlled) {
         var sprites = new List<SpriteRenderer>();
         gameObject.GetComponentsInChildren(false, sprites);
@@ -84,8 +61,7 @@ namespace Assets.Code.Screens.play {
     public void FixedUpdate() => onFixedUpdate.push(Unit.instance);
     public float getCurrentSpeedRatio() => body.velocity.magnitude / maxSpeed;
 
-    /// <summary>Speeds up towards the top speed in the driven direction, slows down when not
-    /// driven; tilt turns the car.</summary>
+    /// <summary>Speeds up towards the top speed in the driven direction, else slows; tilt turns the car.</summary>
     public virtual void updatePhysics(DriveMode mode, float tilt) {
       driveModeForSounds = mode;
       var target = mode == DriveMode.AccelerateForward ? maxSpeed : mode == DriveMode.AccelerateBackward ? -maxSpeed : 0;
@@ -128,24 +104,21 @@ namespace Assets.Code.Screens.play {
 }
 
 namespace Assets.Code.Advanced {
-  /// <summary>A car that counts its flips, and whose driving starts with the player's first drive.</summary>
+  /// <summary>A car whose driving starts with the player's first drive while the level is played.</summary>
   public class AdvancedCar : BaseCarWithWheels {
-    public record CompletedData(int flips);
+    public record CompletedData(bool startedDriving);
 
     IRxVal<PlayScreen.PlayState> playState;
-    float turned;
     public bool startedDriving { get; private set; }
 
     public void initAdvanced(IRxVal<PlayScreen.PlayState> playState) => this.playState = playState;
 
     public override void updatePhysics(DriveMode mode, float tilt) {
       base.updatePhysics(mode, tilt);
-      if (playState.value != PlayScreen.PlayState.PLAYING) return;
-      startedDriving |= mode != DriveMode.Nothing;
-      turned += Math.Abs(tilt) * tiltSpeed * Time.fixedDeltaTime;
+      startedDriving |= mode != DriveMode.Nothing && playState.value == PlayScreen.PlayState.PLAYING;
     }
 
-    public CompletedData toLevelCompletedData() => new CompletedData((int) (turned / 360));
+    public CompletedData toLevelCompletedData() => new CompletedData(startedDriving);
   }
 }
 

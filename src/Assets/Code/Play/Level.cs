@@ -5,7 +5,6 @@ using System.Linq;
 using Assets.Code.Models;
 using Assets.Code.Screens.play;
 using Assets.modules.module_sounds;
-using com.beltelor.LORVARELLib.Extensions;
 using com.beltelor.LORVARELLib.Functional;
 using com.beltelor.LORVARELLib.Reactive;
 using com.beltelor.LORVARELLib.unity_serialization;
@@ -13,7 +12,6 @@ using UnityEngine;
 using UnityEngine.Audio;
 
 namespace Assets.Code.Screens.play {
-  /// <summary>The level object of a level's scene ("/Level").</summary>
   public class Level : MonoBehaviour {
     [Serializable]
     public class CameraScaleMode {
@@ -36,12 +34,9 @@ namespace Assets.Code.Screens.play {
     public UnityOptionTrackerBoundaries cameraTracker;
     [SerializeField] Transform[] revivePoints;
 
-    public Option<ImmutableArray<Vector2>> getRevivePoints => revivePoints.Length == 0
-      ? Option<ImmutableArray<Vector2>>.None
-      : revivePoints.Select(t => (Vector2) t.position).ToImmutableArray().some();
+    public Option<ImmutableArray<Vector2>> getRevivePoints => revivePoints.Select(t => (Vector2) t.position).ToImmutableArray().some();
   }
 
-  /// <summary>The level's sounds and effects.</summary>
   public class WorldBindingLevelPart : MonoBehaviour {
     [Serializable]
     public class SpriteSound<Sound> {
@@ -62,7 +57,6 @@ namespace Assets.Code.Screens.play {
     public float soundMaxDistance = 30;
   }
 
-  /// <summary>The settings of a world: camera, car and play UI.</summary>
   public class WorldBinding : ScriptableObject {
     public enum CameraSpeedZoomMode { OnlyX, Magnitude }
 
@@ -94,7 +88,6 @@ namespace Assets.Code.Screens.play {
 
   [Serializable] public class UnityOptionGraphicStyle : UnityOption<Sprite> { }
 
-  /// <summary>Revive points along the level's path.</summary>
   public class CarPathProgressManager {
     public class ValidatedInput {
       public readonly ImmutableArray<Vector2> points;

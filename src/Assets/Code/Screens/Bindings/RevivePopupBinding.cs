@@ -8,7 +8,6 @@ namespace Assets.Code.Screens.Bindings {
   public class RevivePopupBinding : MonoBehaviour {
     [SerializeField] Button watchAd, decline;
 
-    /// <summary>Offers a revive for watching a rewarded video.</summary>
     public class Init {
       readonly RevivePopupBinding binding;
       readonly Future<LORVARELAds> ads;
@@ -43,7 +42,6 @@ namespace Assets.Code.Screens.Bindings {
         }
       }
 
-      /// <summary>Declines an open popup.</summary>
       public bool handleBack() {
         var wasOpen = open.isSome;
         answer(false);

@@ -21,12 +21,8 @@ namespace Assets.Code.Screens.PlayUI {
 
     public enum PauseState { Playing, Paused }
 
-    public struct CarInput {
-      public BaseCar.DriveMode driveMode;
-      public float tilt;
-    }
+    public record struct CarInput(BaseCar.DriveMode driveMode, float tilt);
 
-    /// <summary>The UI of one level: its buttons, the player's driving input and the pause.</summary>
     public class Init : IDisposable {
       readonly PlayUI binding;
       readonly IRxVal<bool> goEnabled, tiltEnabled;
@@ -47,13 +43,13 @@ namespace Assets.Code.Screens.PlayUI {
       public CarInput carInput {
         get {
           var actions = InputController.playerActions;
-          return new CarInput {
-            driveMode = !goEnabled.value ? BaseCar.DriveMode.Nothing
+          return new CarInput(
+            !goEnabled.value ? BaseCar.DriveMode.Nothing
               : actions.gas.IsPressed ? BaseCar.DriveMode.AccelerateForward
               : actions.brake.IsPressed ? BaseCar.DriveMode.AccelerateBackward
               : BaseCar.DriveMode.Nothing,
-            tilt = tiltEnabled.value ? actions.tilt.Value : 0
-          };
+            tiltEnabled.value ? actions.tilt.Value : 0
+          );
         }
       }
 
@@ -71,20 +67,10 @@ namespace Assets.Code.Screens.PlayUI {
   }
 
   public class StandardPlayUIBase : PlayUI {
-    /// <summary>What a standard UI gets from the level; it keeps what it uses.</summary>
-    public class StandardPlayUIConstructorParams {
-      public readonly IRxVal<bool> goEnabled, tiltEnabled;
-      public readonly BaseCar car;
-
-      public StandardPlayUIConstructorParams(
-        WorldBinding world, IRxVal<bool> moveGUIUp, Option<IRxVal<uint>> healthOpt, BaseCar car,
-        UnityOptionGraphicStyle graphicStyleOpt, IRxVal<bool> goEnabled, IRxVal<bool> tiltEnabled, IRxVal<bool> actionsEnabled
-      ) {
-        this.car = car;
-        this.goEnabled = goEnabled;
-        this.tiltEnabled = tiltEnabled;
-      }
-    }
+    public record StandardPlayUIConstructorParams(
+      WorldBinding world, IRxVal<bool> moveGUIUp, Option<IRxVal<uint>> healthOpt, BaseCar car,
+      UnityOptionGraphicStyle graphicStyleOpt, IRxVal<bool> goEnabled, IRxVal<bool> tiltEnabled, IRxVal<bool> actionsEnabled
+    );
 
     public new class Init : PlayUI.Init {
       public Init(StandardPlayUIBase binding, StandardPlayUIConstructorParams cparams)
