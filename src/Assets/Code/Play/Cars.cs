@@ -29,7 +29,7 @@ namespace Assets.Code.Screens.play {
     }
 
     public Rigidbody2D body;
-    [SerializeField] protected float maxSpeed = 20, acceleration = 2, tiltSpeed = 180;
+    [SerializeField] float maxSpeed = 20, acceleration = 2, tiltSpeed = 180;
     [SerializeField] AudioSource engineSound;
     public bool canRevive = true;
     [NonSerialized] public bool lost;
