@@ -815,7 +815,7 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
         var velocity = car.body.velocity;
         // A velocity change above the threshold in one fixed step counts as a crash and shakes the
         // camera half a second, unless gotForce paused it.
-        if (pauseShake < 0 && (prevVelocity - velocity).magnitude > backing.backing.cameraShakeThreshold) {
+        if (pauseShake <= 0 && (prevVelocity - velocity).magnitude > backing.backing.cameraShakeThreshold) {
           shakeSeconds = 0.5f;
           worldLp.reference.carShakeSound.playIfSet();
         }
