@@ -694,7 +694,7 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
         float realTime = Time.realtimeSinceStartup - realStartTime;
         int frames = Time.frameCount - startFrame;
 
-        float fps = (float) frames / realTime;
+        float fps = frames / realTime;
 
         playUiEnabled = true;
 
@@ -972,14 +972,14 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
               car.body.gameObject.SetActive(false);
               this.setChase((Vector3) revivalPosition, REVIVE_CAMERA_TWEEN_DURATION, world.initialCameraZoom);
               // Change time scale to 0 when revive starts:
-              _ = this.stopTimeRevive.active = true;
+              this.stopTimeRevive.active = true;
               future.onComplete(
                 revived => {
                   if (revived) this.continueGame(revivalPosition);
                   else this.lose();
 
                   // Change time scale back after revive end:
-                  _ = this.stopTimeRevive.active = false;
+                  this.stopTimeRevive.active = false;
                 }
               );
             }
