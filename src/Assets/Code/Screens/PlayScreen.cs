@@ -234,12 +234,12 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
         LevelId levelId, Option<IRxVal<uint>> healthOpt, Option<GameCoinsModel> coinsModelOpt,
         bool wasLevelFinishedBefore
       ) {
-        if (binding is PlayUI.StandardPlayUI spui) spui.goButtonImage.sprite = world.playIcon;
-        if (binding is PlayUI.AdvancedPlayUI apui) {
+        if (binding is PlayUI.StandardPlayUI standardUI) standardUI.goButtonImage.sprite = world.playIcon;
+        if (binding is PlayUI.AdvancedPlayUI advancedPlayUI) {
           // safeties
           var myCar = (AdvancedCar) car;
           return new PlayUI.AdvancedPlayUI.Init(
-            apui, this, myCar,
+            advancedPlayUI, this, myCar,
             world.getAchievements(levelId), world.tricksGraphicStyleOpt,
             _goEnabled, _tiltEnabled, _actionsEnabled
           );
@@ -249,16 +249,16 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
           world, moveGUIUp, healthOpt, car, graphicStyleOpt, _goEnabled, _tiltEnabled, _actionsEnabled
         );
 
-        if (binding is PlayUI.RCPlayUI rcpui) {
-          var init = new PlayUI.RCPlayUI.Init(rcpui, cparams, _playState);
+        if (binding is PlayUI.RCPlayUI rcPlayUI) {
+          var init = new PlayUI.RCPlayUI.Init(rcPlayUI, cparams, _playState);
           tracker.track(init.onRCFinished.subscribe(backing.gameObject,
             place => finishedPlace = F.some(place)
           ));
           return init;
         }
-        if (binding is PlayUI.TransformersPlayUI tfpui) return new PlayUI.TransformersPlayUI.Init(tfpui, cparams, camera);
-        if (binding is PlayUI.TankPlayUI tptui) {
-          var carProjectileBindingResult = tptui.findCarProjectileBinding(car, car.maybePlayerCar.map(a => a.sprites));
+        if (binding is PlayUI.TransformersPlayUI transformersPlayUI) return new PlayUI.TransformersPlayUI.Init(transformersPlayUI, cparams, camera);
+        if (binding is PlayUI.TankPlayUI tankPlayUI) {
+          var carProjectileBindingResult = tankPlayUI.findCarProjectileBinding(car, car.maybePlayerCar.map(a => a.sprites));
           // On a failed projectile lookup the tank UI falls through to the later checks, and the
           // exception at the end is reached if nothing else matches.
           if (carProjectileBindingResult.isLeft) {
@@ -266,16 +266,16 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
           }
           else {
             var carProjectileBinding = carProjectileBindingResult.__unsafeGetRight;
-            if (binding is PlayUI.TankCannonTiltPlayUI tccptui) return new PlayUI.TankCannonTiltPlayUI.Init(tccptui, cparams, carProjectileBinding);
-            if (binding is PlayUI.TankPlayUIWithAmmo tpuiwa) return new PlayUI.TankPlayUIWithAmmo.Init(
-              tpuiwa, cparams, ammoCollected, carProjectileBinding
+            if (binding is PlayUI.TankCannonTiltPlayUI tankCannonTiltPlayUI) return new PlayUI.TankCannonTiltPlayUI.Init(tankCannonTiltPlayUI, cparams, carProjectileBinding);
+            if (binding is PlayUI.TankPlayUIWithAmmo tankPlayUIWithAmmo) return new PlayUI.TankPlayUIWithAmmo.Init(
+              tankPlayUIWithAmmo, cparams, ammoCollected, carProjectileBinding
             );
-            return new PlayUI.TankPlayUI.Init(tptui, cparams, carProjectileBinding);
+            return new PlayUI.TankPlayUI.Init(tankPlayUI, cparams, carProjectileBinding);
           }
         }
-        if (binding is PlayUI.FirefighterPlayUI ffpui) return new PlayUI.FirefighterPlayUI.Init(ffpui, cparams);
-        if (binding is PlayUI.TrainsPlayUI tpui) return new PlayUI.TrainsPlayUI.Init(tpui, cparams);
-        if (binding is PlayUI.SkateboardPlayUI spui2) return new PlayUI.SkateboardPlayUI.Init(spui2, cparams, (BaseCarWithWheels) this.car, ammoCollected);
+        if (binding is PlayUI.FirefighterPlayUI firefighterPlayUI) return new PlayUI.FirefighterPlayUI.Init(firefighterPlayUI, cparams);
+        if (binding is PlayUI.TrainsPlayUI trainsPlayUI) return new PlayUI.TrainsPlayUI.Init(trainsPlayUI, cparams);
+        if (binding is PlayUI.SkateboardPlayUI skateboardPlayUI) return new PlayUI.SkateboardPlayUI.Init(skateboardPlayUI, cparams, (BaseCarWithWheels) this.car, ammoCollected);
         if (binding is PlayUI.MinecraftPlayUI minecraftPlayUI) {
           if (level.reference is global::Code.Blocks.MinecraftLevel minecraftLevel) {
             var minecraftPausePanel =
@@ -290,7 +290,7 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
             Log.d.error($"play UI is {nameof(PlayUI.MinecraftPlayUI)}, but level was not minecraft level {level.reference}!");
           }
         }
-        if (binding is PlayUI.StandardPlayUI spui1) return new PlayUI.StandardPlayUI.Init(spui1, cparams);
+        if (binding is PlayUI.StandardPlayUI standardPlayUI) return new PlayUI.StandardPlayUI.Init(standardPlayUI, cparams);
         throw new Exception($"Unhandled PlayUI initialization: {binding}");
       }
 
