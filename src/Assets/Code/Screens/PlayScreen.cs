@@ -404,8 +404,8 @@ public class PlayScreen : ScreenBehaviour, IMB_Update, IMB_FixedUpdate {
             // block loaded.
             var levelPoints = levelParts.Select(lp => lp.startPos.position)
               .Concat(levelParts.Last().endPos.position).ToList();
-            var maybeLavaLevel = levelComponent.GetComponentInChildren<BlockLevelBackgroundTerrains>().opt();
-            maybeLavaLevel.voidForeach(lavaLevel => lavaLevel.regenerateBackgrounds(levelPoints, spawnPos.position));
+            var maybeBackgroundTerrains = levelComponent.GetComponentInChildren<BlockLevelBackgroundTerrains>().opt();
+            maybeBackgroundTerrains.voidForeach(backgroundTerrains => backgroundTerrains.regenerateBackgrounds(levelPoints, spawnPos.position));
             foreach (var lp in levelParts) {
               lp.activate();
             }
