@@ -174,10 +174,10 @@ namespace Code.Blocks {
         /// block's sprites scale along with the effect for as long as the effect runs its
         /// coroutine.
         /// </summary>
-        private static void initBlockEffect(BlockEffect backing, Transform blockParent) {
-            var fxTransform = backing.transform;
-            backing.StartCoroutine(ASync.everyFrameEnumerator(
-                () => blockParent.localScale = fxTransform.localScale
+        private static void initBlockEffect(BlockEffect effect, Transform spritesParent) {
+            var fxTransform = effect.transform;
+            effect.StartCoroutine(ASync.everyFrameEnumerator(
+                () => spritesParent.localScale = fxTransform.localScale
             ));
         }
 
